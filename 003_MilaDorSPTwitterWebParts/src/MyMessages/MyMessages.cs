@@ -10,8 +10,6 @@ namespace MilaDor.SPTwitter.WebParts.MyMessages
     using System.Security;
     using System.Security.Policy;
     using Microsoft.SharePoint;
-    using Microsoft.SharePoint.Client;
-    using Microsoft.SharePoint.Client.Utilities;
 
     [ToolboxItem(false)]
     public class MyMessages : WebPart

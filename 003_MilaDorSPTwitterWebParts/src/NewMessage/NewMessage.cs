@@ -8,8 +8,6 @@ namespace MilaDor.SPTwitter.WebParts.NewMessage
     using System.ServiceModel.Syndication;
     using System.Web.UI.HtmlControls;
     using Microsoft.SharePoint;
-    using Microsoft.SharePoint.Client;
-    using Microsoft.SharePoint.Client.Utilities;
 
     [ToolboxItem(false)]
     public class NewMessage : WebPart

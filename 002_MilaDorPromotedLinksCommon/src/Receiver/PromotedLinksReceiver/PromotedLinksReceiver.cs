@@ -1,7 +1,6 @@
 using System;
 using System.Security.Permissions;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 
 namespace MilaDor.PromotedLinks.Common.Receiver.PromotedLinksReceiver
 {
