@@ -12,15 +12,29 @@ namespace MilaDor.Example
     /// </summary>
     public class Global : HttpApplication
     {
-        /// <summary>
-        /// Loads the site from App_Data/site.xml: its users (the first is the current user), then
-        /// each list with its fields and items. Adding a list fires the list receiver, as the
-        /// feature's registration makes SharePoint do.
-        /// </summary>
         protected void Application_Start(object sender, EventArgs e)
         {
-            XElement data = XElement.Load(Server.MapPath("~/App_Data/site.xml"));
-            var site = new SPSite((string)AppDomain.CurrentDomain.GetData("SiteUrl"));
+            LoadSite(Server.MapPath("~/App_Data/site.xml"), (string)AppDomain.CurrentDomain.GetData("SiteUrl"));
+        }
+
+        /// <summary>
+        /// Applies the control adapters that App_Browsers/compat.browser names, which Mono reads
+        /// but does not apply.
+        /// </summary>
+        protected void Application_BeginRequest(object sender, EventArgs e)
+        {
+            ApplyAdapters(Request.Browser, Server.MapPath("~/App_Browsers/compat.browser"));
+        }
+
+        /// <summary>
+        /// Loads the site from its data file into SPContext.Current: its users (the first is the
+        /// current user), then each list with its fields and items. Adding a list fires the list
+        /// receiver, as the feature's registration makes SharePoint do.
+        /// </summary>
+        public static void LoadSite(string dataFile, string siteUrl)
+        {
+            XElement data = XElement.Load(dataFile);
+            var site = new SPSite(siteUrl);
             SPWeb web = site.RootWeb;
             foreach (XElement user in data.Elements("user"))
             {
@@ -48,16 +62,11 @@ namespace MilaDor.Example
             SPContext.Current = new SPContext { Site = site, Web = web };
         }
 
-        /// <summary>
-        /// Applies the control adapters that App_Browsers/compat.browser names, which Mono reads
-        /// but does not apply.
-        /// </summary>
-        protected void Application_BeginRequest(object sender, EventArgs e)
+        public static void ApplyAdapters(HttpBrowserCapabilities browser, string compatBrowser)
         {
-            XElement browsers = XElement.Load(Server.MapPath("~/App_Browsers/compat.browser"));
-            foreach (XElement adapter in browsers.Descendants("adapter"))
+            foreach (XElement adapter in XElement.Load(compatBrowser).Descendants("adapter"))
             {
-                Request.Browser.Adapters[BuildManager.GetType((string)adapter.Attribute("controlType"), true)] =
+                browser.Adapters[BuildManager.GetType((string)adapter.Attribute("controlType"), true)] =
                     BuildManager.GetType((string)adapter.Attribute("adapterType"), true);
             }
         }

@@ -25,20 +25,30 @@ namespace MilaDor.Example
             string siteFolder = Path.GetFullPath(Path.Combine(binFolder, ".."));
             new ApiServer(8081, Path.Combine(binFolder, "api-data.xml")).Start();
 
+            ActivateFeature(SiteUrl, siteFolder);
+
+            var host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", siteFolder);
+            Console.WriteLine("Serving " + SiteUrl + "/");
+            host.Listen(SiteUrl);
+        }
+
+        /// <summary>
+        /// SharePoint's part for the site's web application, whose one IIS zone is the site's
+        /// folder: its App_Browsers/compat.browser, written when missing, then the iGoogle
+        /// feature's activation.
+        /// </summary>
+        public static void ActivateFeature(string siteUrl, string siteFolder)
+        {
             string compatBrowser = Path.Combine(siteFolder, "App_Browsers", "compat.browser");
             if (!File.Exists(compatBrowser))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(compatBrowser));
                 File.WriteAllText(compatBrowser, DefaultBrowser);
             }
-            var site = new SPSite(SiteUrl);
+            var site = new SPSite(siteUrl);
             site.WebApplication.IisSettings[SPUrlZone.Default] = new SPIisSettings { Path = new DirectoryInfo(siteFolder) };
             new SITEMilaDorEventReceiver().FeatureActivated(
                 new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = site } });
-
-            var host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", siteFolder);
-            Console.WriteLine("Serving " + SiteUrl + "/");
-            host.Listen(SiteUrl);
         }
     }
 }
