@@ -227,12 +227,16 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
                 {
                     twitters.Add(new Tweets() { TwitterBody = (string)single["text"], TwitterDate = TwitterRollup.ParseDateTime((string)single["created_at"]) });
                 }
-                if (!Cache.Keys.Contains(account))
+                // The threads of several accounts add to the one cache at once.
+                lock (Cache)
                 {
-                    Cache.Add(account, new CachedData<List<Tweets>>());
+                    if (!Cache.Keys.Contains(account))
+                    {
+                        Cache.Add(account, new CachedData<List<Tweets>>());
+                    }
+                    // Assigning Data also stamps Time, which is what resets the TTL for this account.
+                    Cache[account].Data = twitters;
                 }
-                // Assigning Data also stamps Time, which is what resets the TTL for this account.
-                Cache[account].Data = twitters;
             }
             catch (Exception) { }
         }
