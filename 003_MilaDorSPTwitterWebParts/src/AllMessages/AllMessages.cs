@@ -145,7 +145,7 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
                     SPList SPTwitterList = SPTwitterWeb.Lists[TwitterList];
                     SPListItem vListItem = SPTwitterList.Items.Add();
 
-                    vListItem["Title"] = "RT @" + Common.GetUserDetails(selectedItem) + " " + selectedItem.DisplayName;
+                    vListItem["Title"] = "RT @" + Common.GetSPUser(selectedItem, "Created By").Name + " " + selectedItem.DisplayName;
                     messageSplit = selectedItem.DisplayName.Split(' ');
                     foreach (string s in messageSplit)
                     {
@@ -167,8 +167,8 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
             {
                 SPQuery _SPQuery = new SPQuery();
                 _SPQuery.Query = string.Format(@"<OrderBy><FieldRef Name='Created' Ascending='FALSE'/></OrderBy>");
-                spListItemCollection = SPTwitterList.GetItems(_SPQuery);
                 _SPQuery.RowLimit = (uint)numberOfTweets;
+                spListItemCollection = SPTwitterList.GetItems(_SPQuery);
             }
             catch (Exception e)
             {

@@ -84,8 +84,8 @@ namespace MilaDor.SPTwitter.WebParts.MyMessages
                 SPQuery _SPQuery = new SPQuery();
                 SPUser user = SPContext.Current.Web.CurrentUser;
                 _SPQuery.Query = string.Format(@"<Where><Contains><FieldRef Name='TwitterMentions' /><Value Type='Text'>{0}</Value></Contains></Where><OrderBy><FieldRef Name='Created' Ascending='FALSE'/></OrderBy>",SecurityElement.Escape(user.Name.Replace(" ","")));
-                spListItemCollection = SPTwitterList.GetItems(_SPQuery);
                 _SPQuery.RowLimit = numberOfTweets;
+                spListItemCollection = SPTwitterList.GetItems(_SPQuery);
             }
             catch (Exception e)
             {
