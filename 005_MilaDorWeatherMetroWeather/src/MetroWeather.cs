@@ -416,12 +416,13 @@ namespace MilaDor.Weather.MetroWeather
                     var wresponse = (HttpWebResponse)wrequest.GetResponse();
                     var doc = new XmlDocument { XmlResolver = null };
                     doc.Load(wresponse.GetResponseStream());
+                    wresponse.Close();
                     defaultValue.Add(doc);
                 }
 
                 if (defaultValue.Count > 0)
                 {
-                    HttpRuntime.Cache.Add("WeatherXmlList" + ID,
+                    HttpRuntime.Cache.Insert("WeatherXmlList" + ID,
                                       defaultValue,
                                       null,
                                       DateTime.Now.AddMinutes(1),
@@ -458,12 +459,13 @@ namespace MilaDor.Weather.MetroWeather
                     var tresponse = (HttpWebResponse)trequest.GetResponse();
                     var tdoc = new XmlDocument { XmlResolver = null };
                     tdoc.Load(tresponse.GetResponseStream());
+                    tresponse.Close();
                     defaultValue.Add(tdoc);
                 }
 
                 if (defaultValue.Count > 0)
                 {
-                    HttpRuntime.Cache.Add("TimeXmlList" + ID,
+                    HttpRuntime.Cache.Insert("TimeXmlList" + ID,
                                             defaultValue,
                                             null,
                                             DateTime.Now.AddMinutes(1),
