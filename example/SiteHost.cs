@@ -21,6 +21,8 @@ namespace MilaDor.Example
         public void Listen(string siteUrl)
         {
             AppDomain.CurrentDomain.SetData("SiteUrl", siteUrl);
+            // Requests wait on pool threads for the parts' API calls, which need pool threads too.
+            ThreadPool.SetMinThreads(32, 32);
             var listener = new HttpListener();
             listener.Prefixes.Add(siteUrl + "/");
             listener.Start();

@@ -12,6 +12,7 @@ namespace MilaDor.Tests
     using System.Reflection;
     using System.Text;
     using System.Text.RegularExpressions;
+    using System.Threading;
     using System.Web;
     using System.Web.Compilation;
     using System.Web.Hosting;
@@ -63,10 +64,13 @@ namespace MilaDor.Tests
         }
 
         /// <summary>
-        /// Sends the parts' API calls to the API stand-in, started once on a port of its own.
+        /// Sends the parts' API calls to the API stand-in, started once on a port of its own, as
+        /// the example's web.config and host do.
         /// </summary>
         public static void UseApiStandIn()
         {
+            // As the example's host does: the parts' API calls wait for pool threads.
+            ThreadPool.SetMinThreads(32, 32);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ApiStandInPort.Value);
         }
 
