@@ -19,7 +19,7 @@
       <ZoneTemplate>
         <PromotedLinks:PromotedLinks ID="PromotedLinks" Title="Promoted Links" ListName="Promoted Links" TileBGColour="#2d89ef" runat="server" />
         <NewMessage:NewMessage ID="NewMessage" Title="New Message" runat="server" />
-        <AllMessages:AllMessages ID="AllMessages" Title="All Messages" NumberOfTweets="10" runat="server" />
+        <AllMessages:AllMessages ID="AllMessages" Title="All Messages" NumberOfTweets="2" runat="server" />
       </ZoneTemplate>
     </WebParts:WebPartZone>
     <WebParts:WebPartZone ID="MainZone" HeaderText="Main Zone" runat="server">
