@@ -90,7 +90,7 @@ namespace MilaDor.Tests
         [Fact]
         public void MyMessagesShowsTheMessagesThatMentionTheCurrentUser()
         {
-            SPWeb web = TestHost.LoadSite();
+            TestHost.LoadSite();
 
             string html = TestHost.Render(new MyMessages { ID = "MyMessages" });
 
