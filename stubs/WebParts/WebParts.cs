@@ -14,21 +14,18 @@ namespace System.Web.UI.WebControls.WebParts
 
     public class WebPartDisplayMode
     {
-        public WebPartDisplayMode(string name, bool allowPageDesign)
+        public WebPartDisplayMode(bool allowPageDesign)
         {
-            Name = name;
             AllowPageDesign = allowPageDesign;
         }
-
-        public string Name { get; private set; }
 
         public bool AllowPageDesign { get; private set; }
     }
 
     public class WebPartManager : Control
     {
-        public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode("Browse", false);
-        public static readonly WebPartDisplayMode DesignDisplayMode = new WebPartDisplayMode("Design", true);
+        public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode(false);
+        public static readonly WebPartDisplayMode DesignDisplayMode = new WebPartDisplayMode(true);
 
         public WebPartManager()
         {
