@@ -88,6 +88,7 @@ namespace MilaDor.Tests
             var output = new StringWriter();
             var context = new HttpContext(new TestRequest(query, form, output)) { Handler = page };
             HttpContext.Current = context;
+            // Reading the browser lets its adapters apply: Mono looks for them only once it is read.
             HttpBrowserCapabilities browser = context.Request.Browser;
             if (compatBrowser != null)
             {

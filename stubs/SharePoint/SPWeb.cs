@@ -253,26 +253,30 @@ namespace Microsoft.SharePoint
         /// </summary>
         public void Update()
         {
+            DateTime now = DateTime.Now;
             SPUser user = ParentList.ParentWeb.CurrentUser;
-            var stamps = new Dictionary<string, object>
-            {
-                { "Modified", DateTime.Now },
-                { "Editor", user.ID + ";#" + user.Name }
-            };
+            string userValue = user.ID + ";#" + user.Name;
             if (ID == 0)
             {
                 values["ID"] = ParentList.items.Select(item => item.ID).DefaultIfEmpty().Max() + 1;
                 ParentList.items.Add(this);
-                stamps.Add("Created", stamps["Modified"]);
-                stamps.Add("Author", stamps["Editor"]);
-                foreach (string key in values.Keys)
-                {
-                    stamps.Remove(key);
-                }
+                SetWhereUnset("Created", now);
+                SetWhereUnset("Author", userValue);
+                SetWhereUnset("Modified", now);
+                SetWhereUnset("Editor", userValue);
             }
-            foreach (var stamp in stamps)
+            else
             {
-                values[stamp.Key] = stamp.Value;
+                values["Modified"] = now;
+                values["Editor"] = userValue;
+            }
+        }
+
+        private void SetWhereUnset(string fieldName, object value)
+        {
+            if (!values.ContainsKey(fieldName))
+            {
+                values[fieldName] = value;
             }
         }
     }
