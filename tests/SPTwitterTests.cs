@@ -135,6 +135,7 @@ namespace MilaDor.Tests
                 "See <a href=\"/my/personal/MilaDor\" target=\"_blank\">@MilaDor</a> &amp; <a href=\"http://example.org/a?b=1\" target=\"_blank\">http://example.org/a?b=1</a>"
                 + " <a href=\"http://www.example.org\" target=\"_blank\">www.example.org</a>",
                 Common.AddWebAndTwitterLinks("See @MilaDor & http://example.org/a?b=1 www.example.org"));
+            Assert.Equal("Debug it in chrome://inspect", Common.AddWebAndTwitterLinks("Debug it in chrome://inspect"));
         }
 
         [Fact]

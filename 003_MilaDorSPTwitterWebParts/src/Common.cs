@@ -18,13 +18,13 @@ namespace MilaDor.SPTwitter.WebParts
         /// <returns>Encoded input</returns>
         public static string AddWebAndTwitterLinks(string input)
         {
-            string pat1 = @"(^|[\n ])([\w]+?://[\w]+[^ \n\r\t< ]*)";
+            string pat1 = @"(^|[\n ])((?i:https?|ftp)://[\w]+[^ \n\r\t< ]*)";
             string pat2 = @"(^|[\n ])((www|ftp)\.[^ \t\n\r< ]*)";
-            string pat3 = @"@(\w+)";
+            string pat3 = @"(^|\s)@(\w+)";
             input = SPHttpUtility.HtmlEncode(input ?? string.Empty);
             input = Regex.Replace(input,pat1, " <a href=\"$2\" target=\"_blank\">$2</a>");
             input = Regex.Replace(input, pat2, " <a href=\"http://$2\" target=\"_blank\">$2</a>");
-            input = Regex.Replace(input, pat3, "<a href=\"/my/personal/$1\" target=\"_blank\">@$1</a>");
+            input = Regex.Replace(input, pat3, "$1<a href=\"/my/personal/$2\" target=\"_blank\">@$2</a>");
             return input;
         }
         public static string GetUserDetails(SPListItem item)
