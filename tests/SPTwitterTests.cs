@@ -2,6 +2,8 @@ namespace MilaDor.Tests
 {
     using System;
     using System.Linq;
+    using System.Security;
+    using System.Web;
     using System.Web.UI.WebControls.WebParts;
     using MilaDor.SPTwitter.WebParts;
     using MilaDor.SPTwitter.WebParts.AllMessages;
@@ -41,11 +43,19 @@ namespace MilaDor.Tests
         }
 
         [Fact]
-        public void AnEmptyPostStoresNothing()
+        public void AnEmptyPostOrOneWithAnotherUsersDigestStoresNothing()
         {
             SPWeb web = TestHost.LoadSite();
 
             TestHost.Postback(() => Page(new NewMessage { ID = "NewMessage" }), "NewMessage$ctl00=", "NewMessage$ctl01=Post Message");
+            // The page is viewed by the first user and posted by the second.
+            int views = 0;
+            var refused = Assert.Throws<HttpUnhandledException>(() => TestHost.Postback(() =>
+            {
+                web.CurrentUser = web.SiteUsers[views++];
+                return Page(new NewMessage { ID = "NewMessage" });
+            }, "NewMessage$ctl00=Hello", "NewMessage$ctl01=Post Message"));
+            Assert.IsType<SecurityException>(refused.InnerException);
 
             Assert.Equal(2, Messages(web).Length);
         }

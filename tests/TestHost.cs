@@ -23,6 +23,7 @@ namespace MilaDor.Tests
     using MilaDor.iGoogle.Common.ControlAdapters;
     using MilaDor.Stubs.Api;
     using Microsoft.SharePoint;
+    using Microsoft.SharePoint.WebControls;
     using Microsoft.SharePoint.WebPartPages;
     using Xunit;
 
@@ -160,8 +161,8 @@ namespace MilaDor.Tests
     }
 
     /// <summary>
-    /// The example's Default.aspx in code: the manager, then a zone titled "iGoogle Zone" and a
-    /// zone titled "Main Zone" with the given parts.
+    /// The example's Default.aspx in code: the form digest and the manager, then a zone titled
+    /// "iGoogle Zone" and a zone titled "Main Zone" with the given parts.
     /// </summary>
     internal class PartsPage : Page
     {
@@ -180,6 +181,7 @@ namespace MilaDor.Tests
             var form = new HtmlForm { ID = "Form" };
             Controls.Add(new HtmlHead());
             Controls.Add(form);
+            form.Controls.Add(new FormDigest());
             form.Controls.Add(new SPWebPartManager { ID = "WebPartManager" });
             form.Controls.Add(Zone("iGoogleZone", "iGoogle Zone", iGoogleParts));
             form.Controls.Add(Zone("MainZone", "Main Zone", mainParts));

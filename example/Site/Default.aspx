@@ -1,5 +1,6 @@
 <%@ Page Language="C#" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebPartPages" Assembly="Microsoft.SharePoint" %>
+<%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <%@ Register TagPrefix="WebParts" Namespace="System.Web.UI.WebControls.WebParts" Assembly="System.Web.WebParts" %>
 <%@ Register TagPrefix="PromotedLinks" Namespace="MilaDor.PromotedLinks.Common.WebParts.PromotedLinks" Assembly="MilaDor.PromotedLinks.Common" %>
 <%@ Register TagPrefix="NewMessage" Namespace="MilaDor.SPTwitter.WebParts.NewMessage" Assembly="MilaDor.SPTwitter.WebParts" %>
@@ -14,6 +15,7 @@
 </head>
 <body>
   <form id="Form" runat="server">
+    <SharePoint:FormDigest runat="server" />
     <SharePoint:SPWebPartManager ID="WebPartManager" runat="server" />
     <WebParts:WebPartZone ID="iGoogleZone" HeaderText="iGoogle Zone" runat="server">
       <ZoneTemplate>

@@ -32,7 +32,7 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get; private set; }
     }
 
-    public class SPWeb : IDisposable
+    public class SPWeb
     {
         public SPWeb(string url)
         {
@@ -50,13 +50,6 @@ namespace Microsoft.SharePoint
         public SPUser CurrentUser { get; set; }
 
         public bool AllowUnsafeUpdates { get; set; }
-
-        /// <summary>
-        /// The parts dispose the context's web; it stays usable, as the context's web does.
-        /// </summary>
-        public void Dispose()
-        {
-        }
     }
 
     public class SPUser

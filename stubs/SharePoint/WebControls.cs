@@ -2,6 +2,10 @@
 // that the parts call.
 namespace Microsoft.SharePoint.Utilities
 {
+    using System;
+    using System.Security;
+    using System.Security.Cryptography;
+    using System.Text;
     using System.Web;
 
     public static class SPHttpUtility
@@ -11,13 +15,44 @@ namespace Microsoft.SharePoint.Utilities
             return HttpUtility.HtmlEncode(value);
         }
     }
+
+    public static class SPUtility
+    {
+        private static readonly byte[] FormDigestKey = Guid.NewGuid().ToByteArray();
+
+        /// <summary>
+        /// Refuses a postback whose form does not carry the digest that the page's FormDigest gave
+        /// the current user.
+        /// </summary>
+        public static bool ValidateFormDigest()
+        {
+            if (HttpContext.Current.Request.Form["__REQUESTDIGEST"] != FormDigest())
+            {
+                throw new SecurityException("The security validation for this page is invalid.");
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The current user's digest: signed with a key of this process's own.
+        /// </summary>
+        internal static string FormDigest()
+        {
+            using (var hmac = new HMACSHA256(FormDigestKey))
+            {
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(SPContext.Current.Web.CurrentUser.Name)));
+            }
+        }
+    }
 }
 
 namespace Microsoft.SharePoint.WebControls
 {
+    using System;
     using System.Web;
     using System.Web.UI;
     using System.Web.UI.HtmlControls;
+    using Microsoft.SharePoint.Utilities;
 
     public static class CssRegistration
     {
@@ -31,6 +66,18 @@ namespace Microsoft.SharePoint.WebControls
             link.Attributes["rel"] = "stylesheet";
             link.Attributes["type"] = "text/css";
             ((Page)HttpContext.Current.Handler).Header.Controls.Add(link);
+        }
+    }
+
+    /// <summary>
+    /// Gives the page's form the current user's digest, which SPUtility.ValidateFormDigest checks.
+    /// </summary>
+    public class FormDigest : Control
+    {
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            Page.ClientScript.RegisterHiddenField("__REQUESTDIGEST", SPUtility.FormDigest());
         }
     }
 }

@@ -10,6 +10,7 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
     using System.Web.UI.HtmlControls;
     using System.Security.Policy;
     using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Utilities;
 
     [ToolboxItem(false)]
     public class AllMessages : WebPart
@@ -56,8 +57,7 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
             string site = SPContext.Current.Site.RootWeb.Url;
             try
             {
-                using (SPWeb SPTwitterWeb = SPContext.Current.Web)
-                {
+                SPWeb SPTwitterWeb = SPContext.Current.Web;
                     if (SPTwitterWeb != null)
                     {
                         //Allow unsafe update
@@ -117,7 +117,6 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
                             }
                         }
                     }
-                }
             }
             catch (Exception ex)
             {
@@ -136,10 +135,10 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
 
         private void RetweetCurrentPost(SPListItem selectedItem)
         {
-            using (SPWeb SPTwitterWeb = SPContext.Current.Web)
-            {
+            SPWeb SPTwitterWeb = SPContext.Current.Web;
                 if (SPTwitterWeb != null)
                 {
+                    SPUtility.ValidateFormDigest();
                     //Allow unsafe update
                     SPTwitterWeb.AllowUnsafeUpdates = true;
                     SPList SPTwitterList = SPTwitterWeb.Lists[TwitterList];
@@ -157,7 +156,6 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
                     vListItem["TwitterMentions"] = mentions;
                     vListItem.Update();
                 }
-            }
         }
 
         public static SPListItemCollection GetAllTweets(SPList SPTwitterList, int numberOfTweets)

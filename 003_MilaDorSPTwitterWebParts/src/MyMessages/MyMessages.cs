@@ -37,8 +37,7 @@ namespace MilaDor.SPTwitter.WebParts.MyMessages
             base.RenderContents(writer);
             try
             {
-                using (SPWeb SPTwitterWeb = SPContext.Current.Web)
-                {
+                SPWeb SPTwitterWeb = SPContext.Current.Web;
                     if (SPTwitterWeb != null)
                     {
                         //Allow unsafe update
@@ -69,7 +68,6 @@ namespace MilaDor.SPTwitter.WebParts.MyMessages
                         }
                         else { writer.Write("No Messages"); }
                     }
-                }
             }
             catch (Exception ex)
             {

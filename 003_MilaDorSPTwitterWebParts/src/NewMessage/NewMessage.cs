@@ -8,6 +8,7 @@ namespace MilaDor.SPTwitter.WebParts.NewMessage
     using System.ServiceModel.Syndication;
     using System.Web.UI.HtmlControls;
     using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Utilities;
 
     [ToolboxItem(false)]
     public class NewMessage : WebPart
@@ -110,10 +111,10 @@ namespace MilaDor.SPTwitter.WebParts.NewMessage
         {
             if (txtMessage.Text.Length > 0)
             {
-                using (SPWeb web = SPContext.Current.Web)
-                {
+                SPWeb web = SPContext.Current.Web;
                     if (web != null)
                     {
+                        SPUtility.ValidateFormDigest();
                         web.AllowUnsafeUpdates = true;
                         SPList vSPTwitterList = web.Lists[TwitterList];
                         SPListItem vListItem = vSPTwitterList.Items.Add();
@@ -129,7 +130,6 @@ namespace MilaDor.SPTwitter.WebParts.NewMessage
                         vListItem["TwitterMentions"] = mentions;
                         vListItem.Update();
                     }
-                }
             }
             txtMessage.Text = "";
         }
