@@ -2,6 +2,7 @@ namespace MilaDor.Tests
 {
     using System;
     using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
     using System.Threading;
     using MilaDor.TwitterRollup.WebParts.TwitterRollup;
@@ -38,20 +39,29 @@ namespace MilaDor.Tests
             Assert.Contains("<h3><a href=\"#milador\">milador</a></h3><div><ul><li><div class='twitter_bodytext'>Promoted Links now come with background images: "
                 + "<a href='http://example.org/promoted-links'>http://example.org/promoted-links</a></div><div class='twitter_date'>"
                 + new DateTime(2026, 12, 11, 16, 20, 5) + "</div></li></ul></div>", later);
-            Assert.Contains("<h3><a href=\"#spdev\">spdev</a></h3><div><ul><li><div class='twitter_bodytext'>Web part zones that look like widgets</div>", later);
+            Assert.Contains("<h3><a href=\"#spdev\">spdev</a></h3><div><ul><li><div class='twitter_bodytext'>Web part zones that look like widgets; debug them in chrome://inspect</div>", later);
             Assert.Contains("<h3><a href=\"#nobody\">nobody</a></h3><div><ul></ul></div>", later);
         }
 
         [Fact]
-        public void TwitterDatesAreReadFromTheirFixedPlaces()
+        public void TwitterDatesAreReadFromTheirFixedPlacesWhateverTheServersCulture()
         {
-            Assert.Equal(new DateTime(2008, 8, 27, 13, 8, 45), TwitterRollup.ParseDateTime("Wed Aug 27 13:08:45 +0000 2008"));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(new DateTime(2008, 8, 27, 13, 8, 45), TwitterRollup.ParseDateTime("Wed Aug 27 13:08:45 +0000 2008"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
         public void WeatherShowsEachLocationWithItsForecastThroughTheXslt()
         {
-            string html = TestHost.Render(new MetroWeather { ID = "Weather", WeatherLocation = "London{Home},blue;Sydney,green", NumDays = 2, ApiKey = "key", XsltPath = Xslt });
+            string html = TestHost.Render(new MetroWeather { ID = "Weather", WeatherLocation = "London{Home},blue;Sydney", NumDays = 2, ApiKey = "key", XsltPath = Xslt });
 
             Assert.Contains("<div class=\"MetroWeather Horizontal\">", html);
             Assert.Contains("<div class=\"Location\" style=\"background-color:blue\">\n    <h3 class=\"Name\">Home</h3>\n    <div class=\"Time\">"

@@ -6,7 +6,9 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
     using System.Web.UI;
     using System.Web.UI.WebControls.WebParts;
     using System.ComponentModel;
+    using System.Globalization;
     using System.Web.Script.Serialization;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
@@ -166,7 +168,7 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
                     // href attribute.
                     string tweetBody = Regex.Replace(
                             (HttpUtility.HtmlEncode(tweet.TwitterBody)),
-                            @"[a-z]+://[^\s]+",
+                            @"(?:https?|ftp)://[^\s]+",
                             x => "<a href='" + x.Value.Replace("'", "&quot;") + "'>" + x.Value + "</a>",
                             RegexOptions.Compiled | RegexOptions.IgnoreCase);
                     writer.Write("<div class='twitter_bodytext'>{0}</div>", tweetBody);
@@ -209,9 +211,10 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
 
         /// <summary>
         /// Static, so the cache is shared by every instance and request in the worker process and
-        /// lasts until the application domain recycles.
+        /// lasts until the application domain recycles; concurrent, as renders read it while the
+        /// background threads add to it.
         /// </summary>
-        static Dictionary<string, CachedData<List<Tweets>>> Cache = new Dictionary<string, CachedData<List<Tweets>>>();
+        static ConcurrentDictionary<string, CachedData<List<Tweets>>> Cache = new ConcurrentDictionary<string, CachedData<List<Tweets>>>();
 
         public void Update(object acc)
         {
@@ -227,16 +230,12 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
                 {
                     twitters.Add(new Tweets() { TwitterBody = (string)single["text"], TwitterDate = TwitterRollup.ParseDateTime((string)single["created_at"]) });
                 }
-                // The threads of several accounts add to the one cache at once.
-                lock (Cache)
+                if (!Cache.Keys.Contains(account))
                 {
-                    if (!Cache.Keys.Contains(account))
-                    {
-                        Cache.Add(account, new CachedData<List<Tweets>>());
-                    }
-                    // Assigning Data also stamps Time, which is what resets the TTL for this account.
-                    Cache[account].Data = twitters;
+                    Cache.TryAdd(account, new CachedData<List<Tweets>>());
                 }
+                // Assigning Data also stamps Time, which is what resets the TTL for this account.
+                Cache[account].Data = twitters;
             }
             catch (Exception) { }
         }
@@ -255,8 +254,8 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
             string year = date.Substring(25, 5).Trim();
 
             string twitterDate = string.Format("{0}-{1}-{2} {3}", day, month, year, time);
-            // Parsed with the server's current culture rather than a fixed format.
-            DateTime convertedTweet = DateTime.Parse(twitterDate.ToString());
+            // The month is an English abbreviation, so the invariant culture reads it.
+            DateTime convertedTweet = DateTime.Parse(twitterDate.ToString(), CultureInfo.InvariantCulture);
             return convertedTweet;
 
         }
