@@ -71,13 +71,13 @@ namespace MilaDor.Tests
                 + "    <div class=\"CurrentTemp\">7&deg;C</div>\n    <div class=\"MinMax\">Min: 4&deg;C\u00a0Max: 9&deg;C</div>", html);
             Assert.Contains("<li><span class=\"Day\">" + DateTime.Today.AddDays(1).ToString("ddd")
                 + "</span><span class=\"climacon cloud\"></span>cloud<span class=\"Wind\">w\u00a014mph</span><span class=\"MaxTemp\">8&deg;C</span></li>\n    </ul>", html);
-            Assert.Contains("<h3 class=\"Name\">Sydney</h3>", html);
+            Assert.Contains("<div class=\"Location\" style=\"background-color:blue\">\n    <h3 class=\"Name\">Sydney</h3>", html);
             Assert.Contains("<head><link href=\"http://localhost:8080/Style Library/MilaDor.Weather/css/climacons-font.css\" rel=\"stylesheet\" type=\"text/css\" />", html);
         }
 
         [Theory]
         [InlineData("London,blue", "", "No Params Set.  Please Configure WebPart")]
-        [InlineData("Atlantis,blue", "key", "An Error occurred.  Object reference not set to an instance of an object")]
+        [InlineData("Atlantis,blue", "key", "An Error occurred.  Object reference not set to an instance of an object\n</div>")]
         public void WeatherSaysWhatIsWrong(string location, string apiKey, string expected)
         {
             Assert.Contains(expected, TestHost.Render(new MetroWeather { ID = "Weather" + location, WeatherLocation = location, ApiKey = apiKey, XsltPath = Xslt }));

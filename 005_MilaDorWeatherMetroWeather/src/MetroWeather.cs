@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Permissions;
 using System.Text.RegularExpressions;
@@ -129,7 +130,7 @@ namespace MilaDor.Weather.MetroWeather
                 clientScriptManager.RegisterClientScriptBlock(GetType(), JsIncludeScriptKey, formattedScriptText);
             }
 
-            if (!(string.IsNullOrEmpty(WeatherLocation)) && !(string.IsNullOrEmpty(WeatherLocation)) &&
+            if (!(string.IsNullOrEmpty(WeatherLocation)) && !(string.IsNullOrEmpty(XsltPath)) &&
                 !(string.IsNullOrEmpty(ApiKey)))
             {
                 try
@@ -150,7 +151,7 @@ namespace MilaDor.Weather.MetroWeather
                     {
                         var X = xmlList[i];
                         var T = xmlTimeList[i];
-                        var Colour = WeatherLocation.Split(';')[i].Split(',')[1];
+                        var Colour = WeatherLocation.Split(';')[i].Split(',').ElementAtOrDefault(1);
                         RenderWeeksWeather(X, T, Colour, Locations, GetLocationName(WeatherLocation.Split(';')[i].Split(',')[0], false));
                     }
 
@@ -161,7 +162,7 @@ namespace MilaDor.Weather.MetroWeather
                 }
                 catch (Exception e)
                 {
-                    Controls.Add(new LiteralControl("An Error occurred.  " + e.Message + " | " + e.StackTrace));
+                    Controls.Add(new LiteralControl("An Error occurred.  " + HttpUtility.HtmlEncode(e.Message)));
                 }
             }
             else
