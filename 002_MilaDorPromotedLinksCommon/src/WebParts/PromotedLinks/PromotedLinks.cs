@@ -47,7 +47,7 @@ namespace MilaDor.PromotedLinks.Common.WebParts.PromotedLinks
 
             if (!string.IsNullOrEmpty(TileBGColour))
             {
-                Controls.Add(new LiteralControl("<style>.tile{background-color:" + TileBGColour + "!important;}</style>"));
+                Controls.Add(new LiteralControl("<style>.tile{background-color:" + HttpUtility.HtmlEncode(TileBGColour) + "!important;}</style>"));
             }
 
             try
