@@ -5,6 +5,8 @@ using System.Web.UI.Adapters;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.WebPartPages;
 using System.Linq;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+using WebPartZone = System.Web.UI.WebControls.WebParts.WebPartZone;
 
 namespace MilaDor.iGoogle.Common.ControlAdapters
 {
