@@ -193,7 +193,7 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
             currentAccount = selectedAccount;
             // Refresh when the account was never cached or its data is older than CacheTTL
             // seconds; with the default 600, a ten-minute-old entry starts a new download.
-            if (!Cache.Keys.Contains(currentAccount) || (DateTime.Now - Cache[currentAccount].Time).TotalSeconds > CacheTTL)
+            if (!Cache.ContainsKey(currentAccount) || (DateTime.Now - Cache[currentAccount].Time).TotalSeconds > CacheTTL)
             {
                 // Each qualifying request starts its own thread, so concurrent renders of a stale
                 // account can each fetch it.
@@ -202,7 +202,7 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
 
             // On first request the new thread has almost surely not finished, so an empty list is
             // returned rather than waiting.
-            if (!Cache.Keys.Contains(currentAccount))
+            if (!Cache.ContainsKey(currentAccount))
             {
                 return new List<Tweets>();
             }
@@ -230,7 +230,7 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
                 {
                     twitters.Add(new Tweets() { TwitterBody = (string)single["text"], TwitterDate = TwitterRollup.ParseDateTime((string)single["created_at"]) });
                 }
-                if (!Cache.Keys.Contains(account))
+                if (!Cache.ContainsKey(account))
                 {
                     Cache.TryAdd(account, new CachedData<List<Tweets>>());
                 }
