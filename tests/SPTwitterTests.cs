@@ -71,7 +71,7 @@ namespace MilaDor.Tests
 
             Assert.Contains("<img src=\"/_layouts/images/O14_person_placeHolder_42.png\" /><input type=\"image\" name=\"AllMessages$1\" id=\"AllMessages_1\" src=\"http://localhost:8080/Style Library/MilaDor/Images/retweet.png\" />", html);
             Assert.Contains("<div>Welcome to the team <a href=\"/my/personal/MilaDor\" target=\"_blank\">@MilaDor</a> see <a href=\"http://example.org/welcome\" target=\"_blank\">http://example.org/welcome</a><br /></div>"
-                + "<div color=\"#bdbabd\">" + Common.GetDifferenceDate(new DateTime(2026, 12, 12, 9, 15, 0), now) + " by <a href='Sam Porter'>Sam Porter</a></div>", html);
+                + "<div color=\"#bdbabd\">" + Common.GetDifferenceDate(new DateTime(2026, 12, 12, 9, 15, 0), now) + " by <a href='/my/personal/Sam Porter'>Sam Porter</a></div>", html);
             Assert.True(html.IndexOf("Welcome to the team") < html.IndexOf("Weekly report"));
             SPListItem retweet = Messages(web).First();
             Assert.Equal("RT @Sam Porter Welcome to the team @MilaDor see http://example.org/welcome", retweet["Title"]);
@@ -105,7 +105,7 @@ namespace MilaDor.Tests
             string html = TestHost.Render(new MyMessages { ID = "MyMessages" });
 
             Assert.Contains("<div>Welcome to the team <a href=\"/my/personal/MilaDor\" target=\"_blank\">@MilaDor</a>", html);
-            Assert.Contains("by <a href='Sam Porter'>Sam Porter</a></div><br /></div></td></tr></table>", html);
+            Assert.Contains("by <a href='/my/personal/Sam Porter'>Sam Porter</a></div><br /></div></td></tr></table>", html);
             Assert.DoesNotContain("Weekly report", html);
         }
 
@@ -154,7 +154,7 @@ namespace MilaDor.Tests
             SPListItem item = Messages(TestHost.LoadSite()).Last();
 
             Assert.Equal("Sam Porter", Common.GetSPUser(item, "Created By").Name);
-            Assert.Equal("<a href='Sam Porter'>Sam Porter</a>", Common.GetUserDetails(item));
+            Assert.Equal("<a href='/my/personal/Sam Porter'>Sam Porter</a>", Common.GetUserDetails(item));
         }
     }
 }

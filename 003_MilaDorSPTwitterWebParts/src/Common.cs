@@ -33,7 +33,7 @@ namespace MilaDor.SPTwitter.WebParts
             SPUser SPCreatedBy = GetSPUser(item, "Created By");
 
             string Name = SPCreatedBy.Name;
-            html = string.Format("<a href='{0}'>{0}</a>", SPHttpUtility.HtmlEncode(Name));
+            html = string.Format("<a href='/my/personal/{0}'>{0}</a>", SPHttpUtility.HtmlEncode(Name));
 
             return html;
         }

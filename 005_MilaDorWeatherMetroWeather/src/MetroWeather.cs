@@ -411,7 +411,7 @@ namespace MilaDor.Weather.MetroWeather
                 {
                     var wrequest = (HttpWebRequest)WebRequest.Create(
                     string.Format("http://api.worldweatheronline.com/free/v1/weather.ashx?q={0}&format=xml&num_of_days={1}&key={2}",
-                                  GetLocationName(loca.Split(',')[0], true),
+                                  Uri.EscapeDataString(GetLocationName(loca.Split(',')[0], true)),
                                   NumDays,
                                   ApiKey));
                     var wresponse = (HttpWebResponse)wrequest.GetResponse();
@@ -453,7 +453,7 @@ namespace MilaDor.Weather.MetroWeather
                 {
                     var trequest = (HttpWebRequest)WebRequest.Create(
                     string.Format("http://api.worldweatheronline.com/free/v1/tz.ashx?q={0}&format=xml&key={1}",
-                                  GetLocationName(loca.Split(',')[0], true),
+                                  Uri.EscapeDataString(GetLocationName(loca.Split(',')[0], true)),
                                   ApiKey));
 
 
