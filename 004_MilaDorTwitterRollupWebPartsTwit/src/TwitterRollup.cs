@@ -230,10 +230,7 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
                 {
                     twitters.Add(new Tweets() { TwitterBody = (string)single["text"], TwitterDate = TwitterRollup.ParseDateTime((string)single["created_at"]) });
                 }
-                if (!Cache.ContainsKey(account))
-                {
-                    Cache.TryAdd(account, new CachedData<List<Tweets>>());
-                }
+                Cache.TryAdd(account, new CachedData<List<Tweets>>());
                 // Assigning Data also stamps Time, which is what resets the TTL for this account.
                 Cache[account].Data = twitters;
             }

@@ -24,13 +24,12 @@ namespace Microsoft.SharePoint.Utilities
         /// Refuses a postback whose form does not carry the digest that the page's FormDigest gave
         /// the current user.
         /// </summary>
-        public static bool ValidateFormDigest()
+        public static void ValidateFormDigest()
         {
             if (HttpContext.Current.Request.Form["__REQUESTDIGEST"] != FormDigest())
             {
                 throw new SecurityException("The security validation for this page is invalid.");
             }
-            return true;
         }
 
         /// <summary>
