@@ -21,7 +21,7 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
         private SPListItemCollection items;
         private static string TwitterList = "SPTwitter";
         private string mentions = string.Empty;
-        private int numberOfTweets = 10;
+        private int numberOfTweets = defaultNumberOfTweets;
 
         private bool showAnonymousTweets;
         [Description("")]

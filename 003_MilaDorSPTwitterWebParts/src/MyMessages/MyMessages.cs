@@ -16,7 +16,7 @@ namespace MilaDor.SPTwitter.WebParts.MyMessages
     {
         private const uint defaultNumberOfTweets = 10;
         private static string TwitterList = "SPTwitter";
-        private uint numberOfTweets = 10;
+        private uint numberOfTweets = defaultNumberOfTweets;
 
         [Description("")]
         [Category("Parameters")]
