@@ -29,19 +29,14 @@ namespace MilaDor.SPTwitter.WebParts
         }
         public static string GetUserDetails(SPListItem item)
         {
-            string html = string.Empty;
             SPUser SPCreatedBy = GetSPUser(item, "Created By");
 
             string Name = SPCreatedBy.Name;
-            html = string.Format("<a href='/my/personal/{0}'>{0}</a>", SPHttpUtility.HtmlEncode(Name));
-
-            return html;
+            return string.Format("<a href='/my/personal/{0}'>{0}</a>", SPHttpUtility.HtmlEncode(Name));
         }
         public static string GetUserProfilePicture(SPListItem item)
         {
-            string imageByte = string.Empty;
-            imageByte = "/_layouts/images/O14_person_placeHolder_42.png";
-            return imageByte;
+            return "/_layouts/images/O14_person_placeHolder_42.png";
         }
         public static SPUser GetSPUser(SPListItem item, string key)
         {
@@ -61,9 +56,8 @@ namespace MilaDor.SPTwitter.WebParts
         {
             if (DateTime.Compare(NowDate, TweetDate) >= 0)
             {
-                string timeago = string.Empty;
                 TimeSpan interval = NowDate.Subtract(TweetDate);
-                timeago = string.Format("{0} seconds ago", interval.Seconds);
+                string timeago = string.Format("{0} seconds ago", interval.Seconds);
                 if (interval.Days > 0)
                 {
                     if (interval.Days < 2) { timeago = "Yesterday"; }

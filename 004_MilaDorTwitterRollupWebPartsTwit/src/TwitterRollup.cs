@@ -252,8 +252,7 @@ namespace MilaDor.TwitterRollup.WebParts.TwitterRollup
 
             string twitterDate = string.Format("{0}-{1}-{2} {3}", day, month, year, time);
             // The month is an English abbreviation, so the invariant culture reads it.
-            DateTime convertedTweet = DateTime.Parse(twitterDate.ToString(), CultureInfo.InvariantCulture);
-            return convertedTweet;
+            return DateTime.Parse(twitterDate, CultureInfo.InvariantCulture);
 
         }
     }

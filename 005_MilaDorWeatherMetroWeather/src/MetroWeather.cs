@@ -140,19 +140,15 @@ namespace MilaDor.Weather.MetroWeather
                     Locations.SetAttributeValue("DisplayType", WeatherDisplayType);
 
                     //LocationsXml
-                    xmlList = new List<XmlDocument>();
                     xmlList = GetLocationXml();
 
                     
-                    xmlTimeList = new List<XmlDocument>();
                     xmlTimeList = GetTimeXml();
 
                     for (int i = 0; i < xmlList.Count; i++)
                     {
-                        var X = xmlList[i];
-                        var T = xmlTimeList[i];
                         var Colour = WeatherLocation.Split(';')[i].Split(',').ElementAtOrDefault(1);
-                        RenderWeeksWeather(X, T, Colour, Locations, GetLocationName(WeatherLocation.Split(';')[i].Split(',')[0], false));
+                        RenderWeeksWeather(xmlList[i], xmlTimeList[i], Colour, Locations, GetLocationName(WeatherLocation.Split(';')[i].Split(',')[0], false));
                     }
 
 

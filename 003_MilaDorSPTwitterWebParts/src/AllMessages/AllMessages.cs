@@ -91,8 +91,7 @@ namespace MilaDor.SPTwitter.WebParts.AllMessages
                                 
                                 Image img = new Image();
                                 // add the user image
-                                string imageByte = Common.GetUserProfilePicture(item);
-                                img.ImageUrl = imageByte;
+                                img.ImageUrl = Common.GetUserProfilePicture(item);
                                 div.Controls.Add(img);
 
                                 ImageButton retweetImage = new ImageButton();

@@ -52,8 +52,7 @@ namespace MilaDor.SPTwitter.WebParts.MyMessages
                                 writer.Write("<tr>");
                                 writer.Write("<td>");
                                 writer.Write("<div style='margin:5px 5px 0px 0px;'>");
-                                string imageByte = Common.GetUserProfilePicture(item);
-                                writer.Write("<img src='" + imageByte + "' border='0'/>");
+                                writer.Write("<img src='" + Common.GetUserProfilePicture(item) + "' border='0'/>");
                                 writer.Write("</div>");
                                 writer.Write("</td>");
                                 writer.Write("<td style='margin-left:5px;'>");

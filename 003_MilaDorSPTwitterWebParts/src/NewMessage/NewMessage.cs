@@ -28,7 +28,6 @@ namespace MilaDor.SPTwitter.WebParts.NewMessage
         {
             //Gets site
             string site = SPContext.Current.Site.RootWeb.Url;
-            HtmlLink htmlLink = new HtmlLink();
 
             // Add script
             output.Write("<script type='text/javascript' src='" + site + "/Style Library/MilaDor/Javascript/jquery-1.4.2.js'></script>");
