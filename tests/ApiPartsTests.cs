@@ -15,7 +15,7 @@ namespace MilaDor.Tests
     public class ApiPartsTests
     {
         private static readonly string Xslt = Path.Combine(TestHost.Repository,
-            "005_MilaDorWeatherMetroWeather/src/Style Library/MilaDor.Weather/xsl/MetroWeather.xslt");
+            "MilaDor.Weather.MetroWeather/src/Style Library/MilaDor.Weather/xsl/MetroWeather.xslt");
 
         public ApiPartsTests()
         {
